@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx;
 using BibliotecaMod;
 using UnityEngine;
+using static Escena;
 
 if (args.Length != 1 || !Directory.Exists(args[0]))
 {
@@ -178,46 +179,6 @@ encima.GuardarFoto(leida);
 Console.WriteLine($"Foto guardada: {encima.TieneFoto()}, cargada {encima.CargarFoto().width}×{encima.CargarFoto().height}");
 Console.WriteLine("\nArchivos escritos en " + carpeta);
 return 0;
-
-// Lo que hace BepInEx al cargar el plugin, con una escena nueva.
-GoPointer Arrancar()
-{
-    FrameDriver.Reset();
-    new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-    new GameObject("Camara") { tag = "MainCamera" }.AddComponent<Camera>();
-    new GameObject("Sonidos").AddComponent<UISoundPlayer>();
-    return new GameObject("Mano").AddComponent<GoPointer>();
-}
-
-// Lo que hace el juego al sacar un objeto de su prefab: el objeto, su cuerpo aparte, su id y sus mallas.
-T Objeto<T>(string nombre, int id, Vector3 donde) where T : Component, new()
-{
-    GameObject go = new GameObject(nombre);
-    T item = go.AddComponent<T>();
-    if (item is not ShipItem s) return item;
-    go.AddComponent<SaveablePrefab>().instanceId = id;
-    go.AddComponent<BoxCollider>();
-    Mesh m = new Mesh { name = nombre };
-    m.vertices = new[] { new Vector3(-0.5f, -0.375f, 0f), new Vector3(0.5f, -0.375f, 0f), new Vector3(-0.5f, 0.375f, 0f), new Vector3(0.5f, 0.375f, 0f) };
-    m.uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) };
-    m.subMeshCount = 2;
-    m.SetTriangles(new[] { 0, 2, 1, 2, 3, 1 }, 1);
-    go.AddComponent<MeshFilter>().sharedMesh = m;
-    string[] materiales = s is LienzoItem ? new[] { "marco", "pintura" } : new[] { "tapa", "izquierda", "derecha" };
-    go.AddComponent<MeshRenderer>().sharedMaterials = materiales.Select(n => new Material(Shader.Find("Standard")) { name = n }).ToArray();
-    GameObject cuerpo = new GameObject(nombre + " (cuerpo)");
-    cuerpo.transform.position = donde;
-    cuerpo.AddComponent<Rigidbody>();
-    s.itemRigidbodyC = cuerpo.AddComponent<ItemRigidbody>();
-    s.sold = true;
-    return item;
-}
-
-// Cuadros de 1/60 s durante tantos segundos (al menos uno).
-void Pasos(float segundos)
-{
-    for (float t = 0f; t <= segundos; t += 1f / 60f) FrameDriver.Step(1f / 60f);
-}
 
 string Pagina(RenderTexture p) =>
     p.DrawnTextures.Count > 0 ? $"imagen {p.DrawnTextures[0].width}×{p.DrawnTextures[0].height}" : string.Join(" / ", p.DrawnStrings.Take(3)) + (p.DrawnStrings.Count > 3 ? " …" : "");
