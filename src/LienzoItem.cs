@@ -325,11 +325,12 @@ namespace BibliotecaMod
         {
             try
             {
+                // A missing file makes ReadAllBytes throw, which is logged, before any texture is made.
+                byte[] datos = File.ReadAllBytes(RutaFoto());
                 // LoadImage replaces the 2×2 size with the image's own.
                 Texture2D f = new Texture2D(2, 2, TextureFormat.RGB24, false);
-                if (f.LoadImage(File.ReadAllBytes(RutaFoto()))) return f;
-                // Bytes that are not an image free the texture and return null; a missing file
-                // makes ReadAllBytes throw, which is logged.
+                if (f.LoadImage(datos)) return f;
+                // Bytes that are not an image free the texture and return null.
                 Destroy(f);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("LIENZO: no he podido leer la foto: " + ex.Message); }
