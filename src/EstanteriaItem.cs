@@ -119,7 +119,7 @@ namespace BibliotecaMod
             // la balda a la que apunta la cámara, no la más cercana;
             // el punto se mide en las coordenadas de la tabla
             Transform tabla = itemRigidbodyC != null
-                ? ((Component)itemRigidbodyC).transform : base.transform;
+                ? itemRigidbodyC.transform : transform;
 
             // With no camera, or a ray that misses the plane, the aim height stays 0.
             float yPie = 0f;
@@ -129,7 +129,7 @@ namespace BibliotecaMod
                 // Plane through the board origin facing its forward; the hit point is taken to
                 // local space and only its height is compared.
                 Plane plano = new Plane(tabla.forward, tabla.position);
-                Ray rayo = new Ray(((Component)cam).transform.position, ((Component)cam).transform.forward);
+                Ray rayo = new Ray(cam.transform.position, cam.transform.forward);
                 float d;
                 if (plano.Raycast(rayo, out d))
                     yPie = tabla.InverseTransformPoint(rayo.GetPoint(d)).y;
@@ -157,19 +157,19 @@ namespace BibliotecaMod
             // Until Outline components exist the method retries every frame; once they do, it runs
             // only once, even if the mesh is missing.
             if (contornoHecho) return;
-            cakeslice.Outline[] cs = base.GetComponents<cakeslice.Outline>();
+            cakeslice.Outline[] cs = GetComponents<cakeslice.Outline>();
             if (cs.Length == 0) return;
             contornoHecho = true;
 
-            MeshFilter mf = base.GetComponent<MeshFilter>();
+            MeshFilter mf = GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) return;
             Bounds b = mf.sharedMesh.bounds;
 
             GameObject caja = GameObject.CreatePrimitive(PrimitiveType.Cube);
             // The collider is removed so the box takes no part in physics.
-            UnityEngine.Object.Destroy(((Collider)caja.GetComponent<Collider>()));
-            ((UnityEngine.Object)caja).name = "contorno";
-            caja.transform.SetParent(base.transform, false);
+            UnityEngine.Object.Destroy(caja.GetComponent<Collider>());
+            caja.name = "contorno";
+            caja.transform.SetParent(transform, false);
             // por debajo de la tabla
             caja.transform.localPosition = new Vector3(b.center.x, -0.011f, b.center.z);
             caja.transform.localScale = new Vector3(b.size.x, 0.022f, b.size.z);
@@ -210,11 +210,11 @@ namespace BibliotecaMod
             // the velocity reset applies.
             if (s == null || s.itemRigidbodyC == null) return;
             if (campoAtt == null)
-                campoAtt = ((object)s.itemRigidbodyC).GetType()
+                campoAtt = s.itemRigidbodyC.GetType()
                     .GetField("attached", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (campoAtt != null) campoAtt.SetValue(s.itemRigidbodyC, si);
 
-            Rigidbody rb = ((Component)s.itemRigidbodyC).GetComponent<Rigidbody>();
+            Rigidbody rb = s.itemRigidbodyC.GetComponent<Rigidbody>();
             // Velocities are cleared only when attaching, so a released book keeps none of the
             // pinning.
             if (rb != null && si) { rb.velocity = Vector3.zero; rb.angularVelocity = Vector3.zero; }
@@ -223,7 +223,7 @@ namespace BibliotecaMod
         Vector3 Sitio (int b, float x, ShipItem s)
         {
             // Books sit 0.107 m in front of the board's front face.
-            float ceja = this.frente + 0.012f + 0.095f;
+            float ceja = frente + 0.012f + 0.095f;
             // Example: ancho 0.6, offset 0.033 and a 0.03 m book give x = -0.3 + 0.033 + 0.015 =
             // -0.252; y is the board height plus 0.142.
             return new Vector3(-ancho / 2f + x + Grosor(s) / 2f,
@@ -240,7 +240,7 @@ namespace BibliotecaMod
             if (sold == false || itemRigidbodyC == null || alturas == null) return;
             if (empezo < 0f) empezo = Time.time;     // arranca el reloj del escaneo
 
-            Transform t = ((Component)itemRigidbodyC).transform;    // las alturas son en esta tabla
+            Transform t = itemRigidbodyC.transform;    // las alturas son en esta tabla
 
             List<ShipItem>[] baldas = Baldas();
             if (held != null)       // con la estantería en las manos, suelta todos los libros
@@ -288,7 +288,7 @@ namespace BibliotecaMod
                 {
                     if (l == null || l.sold == false || l.held != null || l.itemRigidbodyC == null) continue;
                     if (EstanteriaItem.De(l) != null) continue;                 // ya está colocado en esta o en otra estantería
-                    Vector3 p = t.InverseTransformPoint(((Component)l.itemRigidbodyC).transform.position);
+                    Vector3 p = t.InverseTransformPoint(l.itemRigidbodyC.transform.position);
                     if (Mathf.Abs(p.x) > ancho / 2f + 0.02f) continue;
                     // Accepted if within 0.02 m beyond either end of the board and between 0.05 m
                     // behind and 0.27 m in front of the front face.
