@@ -59,11 +59,11 @@ namespace BibliotecaMod
                 // (or world up), keeping its heading; for example, a stand tipped 30° is turned
                 // back those 30° about the axis between the two up vectors.
                 Vector3 arriba = yo.parent != null ? yo.parent.up : Vector3.up;
-                Quaternion dirt = Quaternion.FromToRotation(yo.up, arriba) * yo.rotation;
+                Quaternion derecho = Quaternion.FromToRotation(yo.up, arriba) * yo.rotation;
                 // Body and transform both get the new rotation, so the physics body and the
                 // visible object match at once.
-                rb.rotation = dirt;
-                yo.rotation = dirt;
+                rb.rotation = derecho;
+                yo.rotation = derecho;
                 rb.angularVelocity = Vector3.zero;
             }
 
@@ -106,8 +106,8 @@ namespace BibliotecaMod
             // Sujeto, sin velocidad que lo arrastre.
             if (si)
             {
-                Rigidbody w = s.itemRigidbodyC.GetComponent<Rigidbody>();
-                if (w != null) { w.velocity = Vector3.zero; w.angularVelocity = Vector3.zero; }
+                Rigidbody rb = s.itemRigidbodyC.GetComponent<Rigidbody>();
+                if (rb != null) { rb.velocity = Vector3.zero; rb.angularVelocity = Vector3.zero; }
             }
         }
 

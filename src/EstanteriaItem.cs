@@ -252,28 +252,28 @@ namespace BibliotecaMod
             for (int b = 0; b < baldas.Length; b++)
             {
                 // Running offset along the board, passed to Sitio as x.
-                float z = 0f;
+                float x = 0f;
                 for (int i = 0; i < baldas[b].Count; i++)
                 {
                     ShipItem s = baldas[b][i];
-                    float quete;     // cuándo se dejó este libro
+                    float dejado;     // cuándo se dejó este libro
                     // A book with no recorded time reads 0.
-                    desde.TryGetValue(s, out quete);
+                    desde.TryGetValue(s, out dejado);
                     // A destroyed book, or one held more than 0.4 s after being placed, leaves the
                     // list and is unpinned.
-                    if (s == null || (s.held != null && Time.time - quete > 0.4f))
+                    if (s == null || (s.held != null && Time.time - dejado > 0.4f))
                     {
                         if (s != null) { Sujetar(s, false); desde.Remove(s); }
                         baldas[b].RemoveAt(i);    // ya no existe o lo han cogido
                         i--; continue;
                     }
                     // A book still held inside the grace time keeps its space but is not moved.
-                    if (s.held != null) { z += Grosor(s) + Hueco; continue; }
+                    if (s.held != null) { x += Grosor(s) + Hueco; continue; }
                     Sujetar(s, true);
                     // Position and rotation are written directly every frame, overriding physics.
-                    s.itemRigidbodyC.transform.position = t.TransformPoint(Sitio(b, z, s));
+                    s.itemRigidbodyC.transform.position = t.TransformPoint(Sitio(b, x, s));
                     s.itemRigidbodyC.transform.rotation = t.rotation * Giro;
-                    z += Grosor(s) + Hueco;
+                    x += Grosor(s) + Hueco;
                 }
             }
 

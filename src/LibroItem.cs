@@ -32,10 +32,6 @@ namespace BibliotecaMod
         private Material[] mats;
         private float proximaHoja;     // para no pasar varias páginas con una sola vuelta
 
-        public LibroItem()
-        {
-        }
-
         // El libro de la lista que le toca por su número.
         public Plugin.DatosLibro Base
         {
@@ -117,15 +113,15 @@ namespace BibliotecaMod
         {
             if (filtro == null) filtro = GetComponent<MeshFilter>();
 
-            Plugin.DatosLibro D = Datos;
+            Plugin.DatosLibro datos = Datos;
             // Asking for the state the book is already in does nothing, so repeated closes from
             // OnDrop and ExtraLateUpdate have no effect.
-            if (filtro == null || D == null || abierto == si) return;
+            if (filtro == null || datos == null || abierto == si) return;
             // A blank book with no chosen file never opens.
             if (si && SinElegir) return;
 
             abierto = si;
-            filtro.sharedMesh = si ? D.Abierto : D.Cerrado;
+            filtro.sharedMesh = si ? datos.Abierto : datos.Cerrado;
 
             // Abierto no estorba al puntero.
             Collider col = GetComponent<Collider>();
@@ -199,16 +195,16 @@ namespace BibliotecaMod
             // Turns at most one page every 0.12 s.
             if (Time.time < proximaHoja) return;
 
-            Plugin.DatosLibro D = Datos;
-            // With no data, p1 is 0 and only the lower bound of 0 applies.
-            int p1 = D != null ? Plugin.Pliegos(D) : 0;
+            Plugin.DatosLibro datos = Datos;
+            // With no data, pliegos is 0 and only the lower bound of 0 applies.
+            int pliegos = datos != null ? Plugin.Pliegos(datos) : 0;
             // The current page lives in the inherited amount value, rounded to an int.
             int act = Mathf.RoundToInt(amount);
             int paso = input < 0f ? 1 : -1;          // abajo = página siguiente
             int nuevo = act + paso;
-            // For example, with p1=5 and act=4, scrolling down gives 5, which is clamped back to
+            // For example, with pliegos=5 and act=4, scrolling down gives 5, which is clamped back to
             // 4, so nothing changes.
-            if (p1 > 0) nuevo = Mathf.Clamp(nuevo, 0, p1 - 1); // de la última no se va
+            if (pliegos > 0) nuevo = Mathf.Clamp(nuevo, 0, pliegos - 1); // de la última no se va
             else nuevo = Mathf.Max(0, nuevo);
             if (nuevo == act) return;
 
